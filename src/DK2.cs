@@ -193,9 +193,8 @@ public class DK2
         {
             DK2_64.FormatError(dwErrorCode, tmpArr, tmpArr.Length);
         }
-        // All 200 bytes are decoded. Bytes past the end of the native text therefore come back as
-        // '\0' characters in the returned string.
-        return System.Text.Encoding.UTF8.GetString(tmpArr, 0, tmpArr.Length);
+        // The native text ends at its first NUL; the unused rest of the 200 bytes is cut off there.
+        return System.Text.Encoding.UTF8.GetString(tmpArr, 0, tmpArr.Length).Split('\0')[0];
     }
 
     /// <summary>
