@@ -194,7 +194,7 @@ public class DK2
             DK2_64.FormatError(dwErrorCode, tmpArr, tmpArr.Length);
         }
         // The native text ends at its first NUL; the unused rest of the 200 bytes is cut off there.
-        return System.Text.Encoding.UTF8.GetString(tmpArr, 0, tmpArr.Length).Split('\0')[0];
+        return Encoding.UTF8.GetString(tmpArr).Split('\0')[0];
     }
 
     /// <summary>
