@@ -230,11 +230,11 @@ public class DK2_32 {
 
 
 	[DllImport("dk2win32.dll", EntryPoint="DK2ReadRandomNumbers")]
-	public static extern void ReadRandomNumbers(ushort DataReg, [MarshalAs(UnmanagedType.LPArray)] byte[] DK2Id, ushort Seed, [MarshalAs(UnmanagedType.LPArray)] byte[] RandBuffer, ushort ByteCout);
+	public static extern void ReadRandomNumbers(ushort DataReg, [MarshalAs(UnmanagedType.LPArray)] byte[] DK2Id, ushort Seed, [MarshalAs(UnmanagedType.LPArray)] byte[] RandBuffer, ushort ByteCount);
 
 	//Read the descriptions in the API book in the appendix about the Win32 driver. 
 	[DllImport("dk2win32.dll",CharSet=CharSet.Ansi, EntryPoint = "DK2ThroughEncryption")]
-	public static extern void ThroughEncryption(ushort DataReg, [MarshalAs(UnmanagedType.LPArray)] byte[] DK2Id, ushort Seed, [MarshalAs(UnmanagedType.LPArray)] byte[] EncBuffer, ushort ByteCout);
+	public static extern void ThroughEncryption(ushort DataReg, [MarshalAs(UnmanagedType.LPArray)] byte[] DK2Id, ushort Seed, [MarshalAs(UnmanagedType.LPArray)] byte[] EncBuffer, ushort ByteCount);
 
 	[DllImport("dk2win32.dll",CharSet=CharSet.Ansi, EntryPoint = "DK2ReadMemory")]
 	public static extern void ReadMemory(ushort DataReg, [MarshalAs(UnmanagedType.LPArray)] byte[] DK2Id, ushort Seed, ushort Address, [MarshalAs(UnmanagedType.LPArray)] byte[] ReadMemoryBuffer, ushort ByteCount);
@@ -288,11 +288,11 @@ public class DK2_64 {
 	/// Entry point names are identical to DK2_32; only the DLL file differs.
 	/// </summary>
 	[DllImport("dk2win64.dll", EntryPoint="DK2ReadRandomNumbers")]
-	public static extern void ReadRandomNumbers(ushort DataReg, [MarshalAs(UnmanagedType.LPArray)] byte[] DK2Id, ushort Seed, [MarshalAs(UnmanagedType.LPArray)] byte[] RandBuffer, ushort ByteCout);
+	public static extern void ReadRandomNumbers(ushort DataReg, [MarshalAs(UnmanagedType.LPArray)] byte[] DK2Id, ushort Seed, [MarshalAs(UnmanagedType.LPArray)] byte[] RandBuffer, ushort ByteCount);
 
 	// Read the descriptions in the API book in the appendix about the Win32 driver. 
 	[DllImport("dk2win64.dll",CharSet=CharSet.Ansi, EntryPoint = "DK2ThroughEncryption")]
-	public static extern void ThroughEncryption(ushort DataReg, [MarshalAs(UnmanagedType.LPArray)] byte[] DK2Id, ushort Seed, [MarshalAs(UnmanagedType.LPArray)] byte[] EncBuffer, ushort ByteCout);
+	public static extern void ThroughEncryption(ushort DataReg, [MarshalAs(UnmanagedType.LPArray)] byte[] DK2Id, ushort Seed, [MarshalAs(UnmanagedType.LPArray)] byte[] EncBuffer, ushort ByteCount);
 
 	[DllImport("dk2win64.dll",CharSet=CharSet.Ansi, EntryPoint = "DK2ReadMemory")]
 	public static extern void ReadMemory(ushort DataReg, [MarshalAs(UnmanagedType.LPArray)] byte[] DK2Id, ushort Seed, ushort Address, [MarshalAs(UnmanagedType.LPArray)] byte[] ReadMemoryBuffer, ushort ByteCount);
