@@ -243,7 +243,7 @@ public class DK2_32 {
 	/// DK2Password is passed as a raw byte pointer with no length argument.
 	/// </summary>
 	[DllImport("dk2win32.dll",CharSet=CharSet.Ansi, EntryPoint = "DK2WriteMemory")]
-	public static extern void WriteMemory(ushort DataReg, [MarshalAs(UnmanagedType.LPArray)] byte[] DK2Id, ushort Seed, ushort Address, [MarshalAs(UnmanagedType.LPArray)] byte[] ReadMemoryBuffer ,ushort ByteCount, [MarshalAs(UnmanagedType.LPArray)] byte[] DK2Password);
+	public static extern void WriteMemory(ushort DataReg, [MarshalAs(UnmanagedType.LPArray)] byte[] DK2Id, ushort Seed, ushort Address, [MarshalAs(UnmanagedType.LPArray)] byte[] WriteMemoryBuffer ,ushort ByteCount, [MarshalAs(UnmanagedType.LPArray)] byte[] DK2Password);
 
 	[DllImport("dk2win32.dll", EntryPoint="DK2ReadDownCounter")]
 	public static extern void ReadDownCounter(ushort DataReg, [MarshalAs(UnmanagedType.LPArray)] byte[] DK2Id, [MarshalAs(UnmanagedType.LPArray)] byte[] DownCounter);
@@ -298,7 +298,7 @@ public class DK2_64 {
 	public static extern void ReadMemory(ushort DataReg, [MarshalAs(UnmanagedType.LPArray)] byte[] DK2Id, ushort Seed, ushort Address, [MarshalAs(UnmanagedType.LPArray)] byte[] ReadMemoryBuffer, ushort ByteCount);
 
 	[DllImport("dk2win64.dll",CharSet=CharSet.Ansi, EntryPoint = "DK2WriteMemory")]
-	public static extern void WriteMemory(ushort DataReg, [MarshalAs(UnmanagedType.LPArray)] byte[] DK2Id, ushort Seed, ushort Address, [MarshalAs(UnmanagedType.LPArray)] byte[] ReadMemoryBuffer ,ushort ByteCount, [MarshalAs(UnmanagedType.LPArray)] byte[] DK2Password);
+	public static extern void WriteMemory(ushort DataReg, [MarshalAs(UnmanagedType.LPArray)] byte[] DK2Id, ushort Seed, ushort Address, [MarshalAs(UnmanagedType.LPArray)] byte[] WriteMemoryBuffer ,ushort ByteCount, [MarshalAs(UnmanagedType.LPArray)] byte[] DK2Password);
 
 	[DllImport("dk2win64.dll", EntryPoint="DK2ReadDownCounter")]
 	public static extern void ReadDownCounter(ushort DataReg, [MarshalAs(UnmanagedType.LPArray)] byte[] DK2Id, [MarshalAs(UnmanagedType.LPArray)] byte[] DownCounter);
